@@ -1,7 +1,6 @@
 namespace AlneDex.Database.Community.Migration.Companies.Loading
 {
     using AlneDex.Entities.Community.Administration;
-    using AlneDex.Entities.Community.BiSupport;
     using AlneDex.Entities.Community.Common;
     using AlneDex.Entities.Community.Companies;
     using System;
@@ -94,7 +93,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 					taskName = "Load ACE from XML File";
 					time = DateTime.Now;
 
-					var companiesMigrated = GetCompaniesToMigrate(String.Format("{0}\\ACE", ConfigurationManager.AppSettings["ACEDirectory"]));
+					var companiesMigrated = GetCompaniesToMigrate(String.Format("{0}/ACE", ConfigurationManager.AppSettings["ACEDirectory"]));
 
 					tw.WriteLine("  {0} ACE Loaded from XMl ", companiesMigrated.CompanyList.Count);
 
@@ -136,7 +135,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 					taskName = "Load Company Usual Suppliers from XML File";
 					time = DateTime.Now;
 
-					var companiesMigrated = GetCompaniesToMigrate(String.Format("{0}\\UsualSuppliers", ConfigurationManager.AppSettings["UsualSuppliersDirectory"]));
+					var companiesMigrated = GetCompaniesToMigrate(String.Format("{0}/UsualSuppliers", ConfigurationManager.AppSettings["UsualSuppliersDirectory"]));
 
 					tw.Write("  {0} Usual Suppliers Loaded ", companiesMigrated.CompanyUsualSuppliersList.Count);
 
@@ -558,7 +557,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 				Directory.CreateDirectory(path);
 			}
 
-			string filePath = String.Format("{0}\\Companies Loading - {1}_{2}.txt", path, TaskName, EntityName);
+			string filePath = String.Format("{0}/Companies Loading - {1}_{2}.txt", path, TaskName, EntityName);
 
 			using (StreamWriter sw = File.Exists(filePath) ? new StreamWriter(filePath, false) : File.CreateText(filePath))
 			{

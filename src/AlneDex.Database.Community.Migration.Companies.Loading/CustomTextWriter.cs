@@ -14,7 +14,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         /// CustomTextWriter Constructor
         /// </summary>
         /// <param name="writers">TextWriters to write to</param>
-        public CustomTextWriter(TextWriter[] writers)
+        public CustomTextWriter(params TextWriter[] writers)
         {
             if (writers.Length < 1)
             {

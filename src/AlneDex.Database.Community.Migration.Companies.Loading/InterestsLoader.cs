@@ -114,6 +114,11 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
             ConcurrentDictionary<string, CategoryRefData> categoryDict = null;
             allCategoriesDictionary.TryGetValue(typeString, out categoryDict);
+            if (categoryDict == null)
+            {
+                categoryDict = new ConcurrentDictionary<string, CategoryRefData>(CategoryRefData.Repository.GetAll().Where(c => c.CategoryTypeCode == typeString).ToDictionary(c => string.Format("{0}_{1}", c.Code, typeString)));
+                allCategoriesDictionary.Add(typeString, categoryDict);
+            }
 
             var allNutsCodes = LocationRefData.Repository.GetAll();
             ConcurrentDictionary<string, LocationRefData> nutsDict = new ConcurrentDictionary<string, LocationRefData>();
@@ -237,7 +242,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                 Directory.CreateDirectory(_logDirectory);
             }
 
-            var filePath = $"{_logDirectory}\\Companies Loading - {TaskName}_{EntityName}.txt";
+            var filePath = $"{_logDirectory}/Companies Loading - {TaskName}_{EntityName}.txt";
 
             using (StreamWriter fileTextWriter = File.Exists(filePath) ? new StreamWriter(filePath, false) : File.CreateText(filePath))
             {

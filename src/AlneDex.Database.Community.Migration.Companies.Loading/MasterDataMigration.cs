@@ -58,7 +58,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                 Directory.CreateDirectory(_logDirectory);
             }
 
-            var filePath = $"{_logDirectory}\\{fileName}.txt";
+            var filePath = $"{_logDirectory}/{fileName}.txt";
 
             return !File.Exists(filePath) ? File.CreateText(filePath) : new StreamWriter(filePath, false);
         }

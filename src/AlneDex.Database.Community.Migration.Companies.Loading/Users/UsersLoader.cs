@@ -13,14 +13,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
-using Vortal.CommonLibrary.BusinessTransactions;
-using Vortal.CommonLibrary.Collections;
-using Vortal.CommonLibrary.Common;
-using Vortal.CommonLibrary.Entities;
-using Vortal.CommonLibrary.Entities.Certificatekb;
-using Vortal.CommonLibrary.Entities.Certificatekb.Misc;
-using Vortal.CommonLibrary.Logger;
-using Vortal.CommonLibrary.Serialization;
+using Fenlalio.CommonLibrary.BusinessTransactions;
+using Fenlalio.CommonLibrary.Collections;
+using Fenlalio.CommonLibrary.Common;
+using Fenlalio.CommonLibrary.Entities;
+using Fenlalio.CommonLibrary.Serialization;
 
 namespace AlneDex.Database.Community.Migration.Companies.Loading
 {
@@ -32,7 +29,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         private static int IDX_MARKET_CODE = -1;
         private static readonly int SIZE_OF_LIST_TO_PERSIST = Convert.ToInt32(ConfigurationManager.AppSettings["NumberElementsToPersist"]);
         private static ConcurrentDictionary<long, string> certficiateDictionary = new ConcurrentDictionary<long, string>();
-        private static List<AlneDex.CertificateValidator.Client.BusinessCertificate> ignored = new List<AlneDex.CertificateValidator.Client.BusinessCertificate>();
+        private static List<BusinessCertificate> ignored = new List<BusinessCertificate>();
 
         #region New User Implementation
 
@@ -177,7 +174,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                             else if (listOfValidCertificates.ContainsKey(cer.ThumbPrint))
                             {
                                 allCertificates[us.CertificateId.Value].Code = string.Format("Certificate with duplaicate ThumbPrint -> User OldId:{0}  - ThumbPrint:{1}", user.OldId, cer.ThumbPrint);
-                                listOfInvalidCertificates.Add(cer);
+                                listOfInvalidCertificates.Add(allCertificates[us.CertificateId.Value]);
                                 us.CertificateId = null;
                                 invalidAccess.Add(us);
                             }
@@ -372,7 +369,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         private static void LoadMemberships(ConcurrentDictionary<string, User> users, TextWriter outputLogger)
         {
 
-            string path = string.Format("Resources\\\\CompanyServices.csv");
+            string path = string.Format("Resources/CompanyServices.csv");
             int counter = 0;
             CustomList<string[]> csvData = new CustomList<string[]>();
 
@@ -646,7 +643,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
             {
                 Directory.CreateDirectory(logPath);
             }
-            string fileName = string.Format("{0}\\Companies Loading - {1}_{2}.txt", logPath, TaskName, EntityName);
+            string fileName = string.Format("{0}/Companies Loading - {1}_{2}.txt", logPath, TaskName, EntityName);
             using (StreamWriter logFile = File.Exists(fileName) ? new StreamWriter(fileName, false) : File.CreateText(fileName))
             {
                 logFile.WriteLine(header);
