@@ -38,15 +38,27 @@ namespace MasterDataMigration.Tests
         {
             using (var run = new MigrationRun())
             {
-                string file = Path.Combine(run.Folder, "Input", "Interests1.xml");
-                XDocument interests = XDocument.Load(file);
-                interests.Root.Elements().Where(i => (string)i.Element("ExternalId") == "7777").Remove();
-                interests.Save(file);
-
                 run.Run("LoadCompany", "LoadInterests");
 
-                Assert.Contains("Category Code: 99_VORCAT", run.Log("Companies Loading - SaveInterests_Company"));
+                string log = run.Log("Companies Loading - SaveInterests_Company");
+                Assert.Contains("Category Code: 99_VORCAT", log);
+                Assert.Contains("Company not Found -> 7777", log);
                 Assert.DoesNotContain(run.Rows("Interest"), i => (long)i.Element("OwnerId") == (long)run.Company("C003").Element("Id"));
+            }
+        }
+
+        [Fact]
+        public void TakesTheCompaniesFromTheDatabaseWhenTheExportHoldsNone()
+        {
+            using (var run = new MigrationRun())
+            {
+                run.Run("LoadCompany");
+                File.Delete(Path.Combine(run.Folder, "Input", "Companies2.xml"));
+                new XDocument(new XElement("CompaniesToMigration", new XElement("CompanyList"))).Save(Path.Combine(run.Folder, "Input", "Companies1.xml"));
+
+                string output = run.Run("LoadCompany", "LoadInterests");
+
+                Assert.Contains("(4 Interests Loaded) 2 Saved", output);
             }
         }
     }

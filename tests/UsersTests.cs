@@ -35,7 +35,9 @@ namespace MasterDataMigration.Tests
         {
             using (var run = new MigrationRun())
             {
-                run.Run("LoadUsers");
+                AddUser(run, "U5", 15);
+
+                string output = run.Run("LoadUsers");
                 string log = run.Log("Companies Loading - LoadUsersCertificates_BusinessCertificate");
 
                 Assert.Contains("Certificate returned Null - User OldId:U3", log);
@@ -43,6 +45,10 @@ namespace MasterDataMigration.Tests
                 Assert.Empty(User(run, "U3").Element("UsersAccess").Elements());
                 Assert.Empty(User(run, "U4").Element("UsersAccess").Elements());
                 Assert.Equal(2, run.Rows("BusinessCertificate").Count);
+
+                // A certificate missing from the export drops its access, not the run
+                Assert.Contains("Info: U5 -> Id: 15", output);
+                Assert.Empty(User(run, "U5").Element("UsersAccess").Elements());
             }
         }
 
@@ -65,6 +71,7 @@ namespace MasterDataMigration.Tests
             using (var run = new MigrationRun())
             {
                 run.Run("LoadCompany", "LoadUsers");
+                AddUser(run, "U5", 12);
                 string output = run.Run("LoadMemberships");
 
                 Assert.Contains("->4 Memberships Saved", output);
@@ -104,6 +111,15 @@ namespace MasterDataMigration.Tests
             Assert.Empty(run.Company("C004").Element("PrimaryContactId").Value);
 
             Assert.Equal(new[] { "1", "2", "6" }, new[] { "C001", "C002", "C003" }.Select(c => (string)run.Company(c).Element("MainMarketId")));
+        }
+
+        private static void AddUser(MigrationRun run, string oldId, long certificateId)
+        {
+            string file = Path.Combine(run.Folder, "Input", "Users");
+            XDocument users = XDocument.Load(file);
+            users.Root.Element("UserList").Add(new XElement("User", new XElement("OldId", oldId), new XElement("Code", oldId),
+                new XElement("UsersAccess", new XElement("UserAccess", new XElement("AccessType", "Certificate"), new XElement("CertificateId", certificateId)))));
+            users.Save(file);
         }
 
         private static XElement User(MigrationRun run, string oldId)

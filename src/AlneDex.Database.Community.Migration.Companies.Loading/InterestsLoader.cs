@@ -27,7 +27,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
                 #region getcompanies
 
-                if (companiesLoaded == null || companiesLoaded.Count > 0)
+                if (companiesLoaded == null || companiesLoaded.Count == 0)
                 {
                     var queried = Company.Repository.GetAllCompaniesWithExternalID();
 
@@ -244,7 +244,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
             var filePath = $"{_logDirectory}/Companies Loading - {TaskName}_{EntityName}.txt";
 
-            using (StreamWriter fileTextWriter = File.Exists(filePath) ? new StreamWriter(filePath, false) : File.CreateText(filePath))
+            using (StreamWriter fileTextWriter = File.Exists(filePath) ? new StreamWriter(filePath, true) : File.CreateText(filePath))
             {
                 fileTextWriter.WriteLine(header);
 

@@ -83,7 +83,8 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                {
                    if(allUsers.ContainsKey(user.OldId)) return;
 
-                   User aux = persistedUsers[user.OldId];
+                   User aux;
+                   if (!persistedUsers.TryGetValue(user.OldId, out aux)) return;
                    allUsers.AddOrUpdate(aux.OldId, aux, (string key, User oldValue) => { return aux; });
 
                    foreach (UserAccess us in user.UsersAccess)
@@ -152,15 +153,16 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                             catch (Exception ex)
                             {
                                 X509Certificate2 x509 = null;
-                                if (allCertificates[us.CertificateId.Value] != null && allCertificates[us.CertificateId.Value].BinaryData != null)
-                                    x509 = new X509Certificate2(allCertificates[us.CertificateId.Value].BinaryData);
+                                BusinessCertificate exported = allCertificates.GetValueOrDefault(us.CertificateId.Value);
+                                if (exported != null && exported.BinaryData != null)
+                                    x509 = new X509Certificate2(exported.BinaryData);
 
-                                outputLogger.WriteLine(string.Format("Info: {3} -> Id: {0}, BinaryData: {1} Issuer: {2}", allCertificates[us.CertificateId.Value].Id, allCertificates[us.CertificateId.Value].BinaryData, x509 != null ? x509.IssuerName.Name : "Error loading certificate", user.OldId));
+                                outputLogger.WriteLine(string.Format("Info: {3} -> Id: {0}, BinaryData: {1} Issuer: {2}", us.CertificateId, exported?.BinaryData, x509 != null ? x509.IssuerName.Name : "Error loading certificate", user.OldId));
                                 outputLogger.WriteLine(ex.Message);
                                 outputLogger.WriteLine(ex.StackTrace);
                                 us.CertificateId = null;
                                 invalidAccess.Add(us);
-                                throw;
+                                continue;
                             }
 
 
