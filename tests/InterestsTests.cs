@@ -8,7 +8,7 @@ namespace MasterDataMigration.Tests
     public class InterestsTests
     {
         [Fact]
-        public void SavesInterestsWithTheirCategoriesAndAreasAndLogsUnknownCompanies()
+        public void SavesInterestsWithTheirCategoriesAndAreasAndLogsUnknownCategoriesAndCompanies()
         {
             using (var run = new MigrationRun())
             {
@@ -29,21 +29,11 @@ namespace MasterDataMigration.Tests
                 Assert.Empty(beta.Element("TenderCountries").Elements());
                 Assert.Equal("false", (string)beta.Element("ByArea"));
 
-                Assert.Contains("Company not Found -> 7777", run.Log("Companies Loading - SaveInterests_Company"));
-            }
-        }
-
-        [Fact]
-        public void IgnoresAnInterestWithACategoryUnknownForItsType()
-        {
-            using (var run = new MigrationRun())
-            {
-                run.Run("LoadCompany", "LoadInterests");
-
+                // An unknown category drops the interest; its log lines stay beside the unknown company's
+                Assert.DoesNotContain(interests, i => (long)i.Element("OwnerId") == (long)run.Company("C003").Element("Id"));
                 string log = run.Log("Companies Loading - SaveInterests_Company");
                 Assert.Contains("Category Code: 99_VORCAT", log);
                 Assert.Contains("Company not Found -> 7777", log);
-                Assert.DoesNotContain(run.Rows("Interest"), i => (long)i.Element("OwnerId") == (long)run.Company("C003").Element("Id"));
             }
         }
 
