@@ -51,7 +51,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 						#region Persist Companies
 
 						BusinessTransaction.PersistLog = false;
-						using (var bt = new Fenlalio.CommonLibrary.BusinessTransactions.BusinessTransaction(
+						using (var bt = new BusinessTransaction(
 										typeof(UsersLoader).FullName,
 										new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
 										new SessionInfo
@@ -181,7 +181,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 			Parallel.ForEach(
 					companyList,
-					(Action<Company>)((cmp) =>
+					((cmp) =>
 					{
 						ConcurrentBag<Contact> lastList;
 						lock (companyToPersist)
@@ -200,12 +200,12 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 			Parallel.ForEach(
 					companyToPersist,
-					(Action<ConcurrentBag<Contact>>)((contactsToPersist) =>
+					((contactsToPersist) =>
 					{
 						if (contactsToPersist.Count > 0)
 						{
 							BusinessTransaction.PersistLog = false;
-							using (var bt = new Fenlalio.CommonLibrary.BusinessTransactions.BusinessTransaction(
+							using (var bt = new BusinessTransaction(
 									typeof(UsersLoader).FullName,
 									new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
 									new SessionInfo
@@ -233,7 +233,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 			// Prepare relationship of company - marketplaceConfiguration to be persisted
 			Parallel.ForEach(
 					companyList,
-					(Action<Company>)((cmp) =>
+					((cmp) =>
 					{
 						ConcurrentBag<CompanyMarketplaceConfigurations> lastList;
 						lock (toPersist)
@@ -260,7 +260,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 			// Persist the relationship
 			Parallel.ForEach(
 					toPersist,
-					(Action<ConcurrentBag<CompanyMarketplaceConfigurations>>)((toSave) =>
+					((toSave) =>
 					{
 						if (toSave.Count > 0)
 						{
@@ -372,7 +372,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 				if (usualSuppliers.Count > SIZE_OF_LIST_TO_PERSIST)
 				{
-					using (var bt = new Fenlalio.CommonLibrary.BusinessTransactions.BusinessTransaction(
+					using (var bt = new BusinessTransaction(
 										typeof(UsersLoader).FullName,
 										new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
 										new SessionInfo
@@ -391,7 +391,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 			if (usualSuppliers.Count > 0)
 			{
-				using (var bt = new Fenlalio.CommonLibrary.BusinessTransactions.BusinessTransaction(
+				using (var bt = new BusinessTransaction(
 										typeof(UsersLoader).FullName,
 										new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
 										new SessionInfo
@@ -500,7 +500,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 					if (toSave.Count > SIZE_OF_LIST_TO_PERSIST)
 					{
-						using (var bt = new Fenlalio.CommonLibrary.BusinessTransactions.BusinessTransaction(
+						using (var bt = new BusinessTransaction(
 										typeof(UsersLoader).FullName,
 										new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
 										new SessionInfo
@@ -520,7 +520,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 			}
 			if (toSave.Count > 0)
 			{
-				using (var bt = new Fenlalio.CommonLibrary.BusinessTransactions.BusinessTransaction(
+				using (var bt = new BusinessTransaction(
 										typeof(UsersLoader).FullName,
 										new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
 										new SessionInfo

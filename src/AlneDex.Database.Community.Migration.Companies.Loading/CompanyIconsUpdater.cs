@@ -22,7 +22,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
             {
                 EntityList<Company> companies = Company.Repository.GetAll();
                 EntityList<CompanyProfile> profiles = new EntityList<CompanyProfile>();
-                EntityList<AlneDex.Entities.Community.Directory.CompanyIcons> icons = new EntityList<AlneDex.Entities.Community.Directory.CompanyIcons>();
+                EntityList<CompanyIcons> icons = new EntityList<CompanyIcons>();
                 foreach (var item in companies)
                 {
                     var resourcesEntityLst = CompanyPlatformResource.Repository.GetByCompanyCode(item.Code, null, true);
@@ -40,7 +40,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                             resourceService = ServiceEnumEnum.Telescope;
                         }
                     }
-                    var companyIcons = AlneDex.Entities.Community.Directory.CompanyIcons.Repository.GetCompanyIconByCompanyCode(item.Code).SingleOrDefault();
+                    var companyIcons = CompanyIcons.Repository.GetCompanyIconByCompanyCode(item.Code).SingleOrDefault();
                     if (companyIcons != null)
                     {
                         companyIcons.Service = resourceService;
@@ -48,38 +48,38 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                     }
                     else
                     {
-                        if (companyIcons == null && resourceService.HasValue == true)
+                        if (resourceService.HasValue)
                         {
-                            AlneDex.Entities.Community.Directory.CompanyProfile profile = AlneDex.Entities.Community.Directory.CompanyProfile.Repository.GetByOwner(item.Id).SingleOrDefault();
+                            CompanyProfile profile = CompanyProfile.Repository.GetByOwner(item.Id).SingleOrDefault();
                             if(profile == null)
                             {
-                                profile = new AlneDex.Entities.Community.Directory.CompanyProfile
+                                profile = new CompanyProfile
                                 {
                                     ViewsCounter = 0,
                                     OwnerId = item.Id,
                                 };
                             }
-                            profile.Icons = new AlneDex.Entities.Community.Directory.CompanyIcons { Service = resourceService };
+                            profile.Icons = new CompanyIcons { Service = resourceService };
                             profiles.Add(profile);
                         }
                     }
                 }
                 BusinessTransaction.PersistLog = false;
                 using (BusinessTransaction trans = new BusinessTransaction(typeof(CompanyIconsUpdater).FullName,
-                    new Fenlalio.CommonLibrary.BusinessTransactions.ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
-                    new Fenlalio.CommonLibrary.BusinessTransactions.SessionInfo { ResponsibleUser = CommonSettings.SystemUserCode, LoggedCompanyCode = CommonSettings.SystemCompanyCode, CultureCode = CultureInfo.CurrentCulture.Name },
-                    new Fenlalio.CommonLibrary.BusinessTransactions.ProcessInfo(), false))
+                    new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
+                    new SessionInfo { ResponsibleUser = CommonSettings.SystemUserCode, LoggedCompanyCode = CommonSettings.SystemCompanyCode, CultureCode = CultureInfo.CurrentCulture.Name },
+                    new ProcessInfo(), false))
                 {
-                    AlneDex.Entities.Community.Directory.CompanyIcons.Repository.Save(icons);
+                    CompanyIcons.Repository.Save(icons);
                 }
                 tw.WriteLine("  ->{0} CompanyIcons Saved!", icons.Count);
                 BusinessTransaction.PersistLog = false;
                 using (BusinessTransaction trans = new BusinessTransaction(typeof(CompanyIconsUpdater).FullName,
-                    new Fenlalio.CommonLibrary.BusinessTransactions.ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
-                    new Fenlalio.CommonLibrary.BusinessTransactions.SessionInfo { ResponsibleUser = CommonSettings.SystemUserCode, LoggedCompanyCode = CommonSettings.SystemCompanyCode, CultureCode = CultureInfo.CurrentCulture.Name },
-                    new Fenlalio.CommonLibrary.BusinessTransactions.ProcessInfo(), false))
+                    new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.Now },
+                    new SessionInfo { ResponsibleUser = CommonSettings.SystemUserCode, LoggedCompanyCode = CommonSettings.SystemCompanyCode, CultureCode = CultureInfo.CurrentCulture.Name },
+                    new ProcessInfo(), false))
                 {
-                    AlneDex.Entities.Community.Directory.CompanyProfile.Repository.Save(profiles);
+                    CompanyProfile.Repository.Save(profiles);
                 }
                 tw.WriteLine("  ->{0} CompanyProfiles Saved!", profiles.Count);
             }

@@ -76,10 +76,9 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         {
             XmlTextReader reader = new XmlTextReader(file.FullName);
             reader.XmlResolver = null;
-            var companiesList = new List<InterestsToMigration>();
             var serializer = new XmlSerializer(typeof(List<InterestsToMigration>));
 
-            companiesList = (List<InterestsToMigration>)serializer.Deserialize(reader);
+            var companiesList = (List<InterestsToMigration>)serializer.Deserialize(reader);
 
             persisted += SaveInterests(companiesList, companiesLoaded, CategoryType.VORCAT, MigrationCoutnry.PT);
 

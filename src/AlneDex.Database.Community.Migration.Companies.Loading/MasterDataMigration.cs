@@ -6,8 +6,6 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 {
     class MasterDataMigration
     {
-        private static TextWriter tw;
-
         static void Main(string[] args)
         {
             TextWriter tw = new CustomTextWriter(Console.Out, CreateWriterInWorkingDirectory("Companies Loading Log"));
@@ -22,7 +20,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
                 UsersLoader.Process(tw, companiesLoaded);
 
-                AlneDex.Database.Community.Migration.Companies.Loading.InterestsLoader.LoadInterests(tw, companiesLoaded);
+                InterestsLoader.LoadInterests(tw, companiesLoaded);
 
                 tw.WriteLine(string.Format("Finished Companies Extract - {0}", DateTime.Now.Subtract(start)));
 

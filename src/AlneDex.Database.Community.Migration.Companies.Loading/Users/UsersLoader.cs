@@ -235,7 +235,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                 foreach (BusinessCertificate cer in listOfInvalidCertificates)
                 {
                     x509 = new X509Certificate2(cer.BinaryData);
-                    certificatesInvalid.Add(string.Format("Info: {3} -> Id: {0}, BinaryData: {1} Issuer: {2} Subject: {4}", cer.Id, cer.BinaryData, x509.IssuerName.Name, cer.Code, x509.Subject.ToString()));
+                    certificatesInvalid.Add(string.Format("Info: {3} -> Id: {0}, BinaryData: {1} Issuer: {2} Subject: {4}", cer.Id, cer.BinaryData, x509.IssuerName.Name, cer.Code, x509.Subject));
                 }
 
                 UsersLoader.errorLog(ignoredUsers, "LoadUsersCertificates", "User", "Missing users");
@@ -620,7 +620,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         private static Dictionary<string, long> GenerateDictionaryToCompaniesByLogicalIdMappedToCompanyId(CustomList<GetAllCompaniesWithExternalIDQueryResultSet> companies)
         {
             Dictionary<string, long> logicalIdToCompanyId = new Dictionary<string, long>();
-            List<string> duplicateLogicalID = new List<string>(); ;
+            List<string> duplicateLogicalID = new List<string>();
 
             foreach (GetAllCompaniesWithExternalIDQueryResultSet cmp in companies)
             {
