@@ -223,10 +223,10 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 		private long LoadMarketplaceConfiguration(EntityList<Company> companyList)
 		{
-			MarketplaceConfigurationRepository marketplaceCongifRepository = MarketplaceConfigurationGenerated.Repository;
+			MarketplaceConfigurationRepository marketplaceConfigRepository = MarketplaceConfigurationGenerated.Repository;
 
 			var portalsConfigurationCodes = new StringListDataRecord { "PT1" };
-			EntityList<MarketplaceConfiguration> marketplaceConfiguration = marketplaceCongifRepository.GetConfigurationsByCodes(portalsConfigurationCodes);
+			EntityList<MarketplaceConfiguration> marketplaceConfiguration = marketplaceConfigRepository.GetConfigurationsByCodes(portalsConfigurationCodes);
 
 			var toPersist = new ConcurrentStack<ConcurrentBag<CompanyMarketplaceConfigurations>>();
 
@@ -426,19 +426,19 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 		private Dictionary<string, string> GenerateDictionaryToCompanies(CustomList<GetAllCompaniesWithExternalIDQueryResultSet> companies)
 		{
 			Dictionary<string, string> companieCompareTable = new Dictionary<string, string>();
-			var temp = new List<string> { };
+			var duplicatedExternalIds = new List<string> { };
 
 			foreach (var resultSet in companies)
 			{
 				if (companieCompareTable.ContainsKey(resultSet.ExternalId))
-					temp.Add(String.Format("ExternalId: {0}\t \t Code: {1}", resultSet.ExternalId, resultSet.Code));
+					duplicatedExternalIds.Add(String.Format("ExternalId: {0}\t \t Code: {1}", resultSet.ExternalId, resultSet.Code));
 				else
 					companieCompareTable.Add(resultSet.ExternalId, resultSet.Code);
 			}
 
-			if (temp.Count > 0)
+			if (duplicatedExternalIds.Count > 0)
 			{
-				errorLog(temp, "GenerateDictionaryToCompanies", "Company", "Ignored Companies - Duplicated External ID");
+				errorLog(duplicatedExternalIds, "GenerateDictionaryToCompanies", "Company", "Ignored Companies - Duplicated External ID");
 			}
 
 			return companieCompareTable;
@@ -449,12 +449,12 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 			List<String> toOutPut = new List<String> { };
 			var toSave = new EntityList<Company>();
-			bool temp;
-			long[] counter2 = new long[2];
+			bool invalidGroupShare;
+			long[] counters = new long[2];
 
 			foreach (var cmp in cmpToMigration.CompanyList)
 			{
-				temp = false;
+				invalidGroupShare = false;
 
 				var cmpDb = companies.FirstOrDefault(elem => elem.ExternalId == cmp.ExternalId);
 
@@ -473,12 +473,12 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 					if (companyGroup == null)
 					{
 						toOutPut.Add(String.Format("GroupShare : {0} ", gs.CompanyGroupId));
-						temp = true;
+						invalidGroupShare = true;
 						break;
 					}
 					else
 					{
-						counter2[1]++;
+						counters[1]++;
 						var groupShare = cmpDb.GroupCompanies;
 
 						var gshare = new GroupShare();
@@ -494,7 +494,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 				cmpDb.IsGroup = true;
 
-				if (!temp)
+				if (!invalidGroupShare)
 				{
 					toSave.Add(cmpDb);
 
@@ -511,7 +511,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 										}))
 						{
 							CompanyGenerated.Repository.Save(toSave);
-							counter2[0] += toSave.Count;
+							counters[0] += toSave.Count;
 							toSave = new EntityList<Company>();
 						}
 					}
@@ -531,7 +531,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 										}))
 				{
 					CompanyGenerated.Repository.Save(toSave);
-					counter2[0] += toSave.Count;
+					counters[0] += toSave.Count;
 				}
 			}
 
@@ -543,7 +543,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 			}
 			#endregion
 
-			return counter2;
+			return counters;
 		}
 
 		#endregion

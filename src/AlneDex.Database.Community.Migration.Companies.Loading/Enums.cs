@@ -1,6 +1,6 @@
 namespace AlneDex.Database.Community.Migration.Companies.Loading
 {
-    public enum MigrationCoutnry
+    public enum MigrationCountry
     {
         CZ,
         PT,

@@ -47,7 +47,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
                 #region InterestsFiles
 
-                var start1 = DateTime.Now;
+                var start = DateTime.Now;
                 tw.Write("#Persisting Interests... ");
 
                 var listofFiles = new List<FileInfo>();
@@ -65,7 +65,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                 }
 
                 tw.WriteLine(string.Format("({0} Interests Loaded) {2} Saved - Finished ({1})", totalInterest,
-                                          DateTime.Now.Subtract(start1), savedInterest));
+                                          DateTime.Now.Subtract(start), savedInterest));
 
                 #endregion
 
@@ -80,7 +80,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
             var companiesList = (List<InterestsToMigration>)serializer.Deserialize(reader);
 
-            persisted += SaveInterests(companiesList, companiesLoaded, CategoryType.VORCAT, MigrationCoutnry.PT);
+            persisted += SaveInterests(companiesList, companiesLoaded, CategoryType.VORCAT, MigrationCountry.PT);
 
             return companiesList.Count;
         }
@@ -91,11 +91,11 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         private static Dictionary<string, ConcurrentDictionary<string, CategoryRefData>> allCategoriesDictionary = new Dictionary<string, ConcurrentDictionary<string, CategoryRefData>>();
         private static Dictionary<string, CategoryTypeRefData> categTypeDictionary = new Dictionary<string, CategoryTypeRefData>();
 
-        public static long SaveInterests(List<InterestsToMigration> interests, EntityList<Company> companyList, CategoryType type, MigrationCoutnry country)
+        public static long SaveInterests(List<InterestsToMigration> interests, EntityList<Company> companyList, CategoryType type, MigrationCountry country)
         {
-            ConcurrentBag<string> ignoredRegions = new ConcurrentBag<string>();
+            ConcurrentBag<string> ignoredCategories = new ConcurrentBag<string>();
             ConcurrentBag<string> ignoredCompanies = new ConcurrentBag<string>();
-            ConcurrentBag<Interest> listOfInterestsToPersis = new ConcurrentBag<Interest>();
+            ConcurrentBag<Interest> listOfInterestsToPersist = new ConcurrentBag<Interest>();
 
             var typeString = Enum.GetName(type.GetType(), type);
             var countryString = Enum.GetName(country.GetType(), country);
@@ -125,7 +125,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
             Parallel.ForEach(interests, interestElem =>
             {
-                var company = companyList.FirstOrDefault(word => word.ExternalId == interestElem.ExternalId);
+                var company = companyList.FirstOrDefault(cmp => cmp.ExternalId == interestElem.ExternalId);
                 if (company == null)
                 {
                     ignoredCompanies.Add(string.Format("Company not Found -> {0}", interestElem.ExternalId));
@@ -136,11 +136,11 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
                 foreach (StringValuePair elem in interestElem.Categories)
                 {
-                    var str1 = string.Format("{0}_{1}", elem.Value, typeString);
+                    var categoryKey = string.Format("{0}_{1}", elem.Value, typeString);
                     CategoryRefData category;
-                    if (!categoryDict.TryGetValue(str1, out category))
+                    if (!categoryDict.TryGetValue(categoryKey, out category))
                     {
-                        ignoredRegions.Add(string.Format("Category not Found -> Company ExternalId: {0}, Logical ID:{1}, Category Code: {2}", interestElem.ExternalId, interestElem.LogicalId, str1));
+                        ignoredCategories.Add(string.Format("Category not Found -> Company ExternalId: {0}, Logical ID:{1}, Category Code: {2}", interestElem.ExternalId, interestElem.LogicalId, categoryKey));
                         return;
                     }
                     categories.Add(new InterestCategoryRefData
@@ -179,12 +179,12 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                     InterestCategories = categories,
                     TenderCountries = attachedCountries,
                 };
-                listOfInterestsToPersis.Add(interestToAdd);
+                listOfInterestsToPersist.Add(interestToAdd);
             });
 
             EntityList<Interest> listOfInterests = new EntityList<Interest>();
 
-            foreach (var item in listOfInterestsToPersis)
+            foreach (var item in listOfInterestsToPersist)
             {
                 listOfInterests.Add(item);
                 if (listOfInterests.Count > SIZE_OF_LIST_TO_PERSIST)
@@ -221,15 +221,15 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                     Interest.Repository.Save(listOfInterests);
                 }
             }
-            if (ignoredRegions.Count > 0)
+            if (ignoredCategories.Count > 0)
             {
-                errorLog(ignoredRegions, "SaveInterests", "Company", "Ignored interests - Invalid region code");
+                errorLog(ignoredCategories, "SaveInterests", "Company", "Ignored interests - Invalid region code");
             }
             if (ignoredCompanies.Count > 0)
             {
                 errorLog(ignoredCompanies, "SaveInterests", "Company", "Ignored companies - Invalid external id");
             }
-            return listOfInterestsToPersis.Count;
+            return listOfInterestsToPersist.Count;
         }
 
         public static void errorLog(IEnumerable<string> errors, string TaskName, string EntityName, string header)

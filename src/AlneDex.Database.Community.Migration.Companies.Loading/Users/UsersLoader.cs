@@ -28,7 +28,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         private static int IDX_COMPANY_ID = -1;
         private static int IDX_MARKET_CODE = -1;
         private static readonly int SIZE_OF_LIST_TO_PERSIST = Convert.ToInt32(ConfigurationManager.AppSettings["NumberElementsToPersist"]);
-        private static ConcurrentDictionary<long, string> certficiateDictionary = new ConcurrentDictionary<long, string>();
+        private static ConcurrentDictionary<long, string> certificateDictionary = new ConcurrentDictionary<long, string>();
         private static List<BusinessCertificate> ignored = new List<BusinessCertificate>();
 
         #region New User Implementation
@@ -83,14 +83,14 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                {
                    if(allUsers.ContainsKey(user.OldId)) return;
 
-                   User aux;
-                   if (!persistedUsers.TryGetValue(user.OldId, out aux)) return;
-                   allUsers.AddOrUpdate(aux.OldId, aux, (string key, User oldValue) => { return aux; });
+                   User persistedUser;
+                   if (!persistedUsers.TryGetValue(user.OldId, out persistedUser)) return;
+                   allUsers.AddOrUpdate(persistedUser.OldId, persistedUser, (string key, User oldValue) => { return persistedUser; });
 
                    foreach (UserAccess us in user.UsersAccess)
                    {
                        if (us.CertificateId != null)
-                           certficiateDictionary.AddOrUpdate(us.CertificateId.Value, aux.OldId, (long key, string oldValue) => { return oldValue; });
+                           certificateDictionary.AddOrUpdate(us.CertificateId.Value, persistedUser.OldId, (long key, string oldValue) => { return oldValue; });
                    }
                });
             return allUsers;
@@ -268,16 +268,16 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
             Parallel.ForEach(listOfExportedCertificates,
                 exportedCert =>
                 {
-                    if (!certficiateDictionary.ContainsKey(exportedCert.Id))
+                    if (!certificateDictionary.ContainsKey(exportedCert.Id))
                     {
                         exportedCert.Code = "Certificate not associated to existent User";
                         listOfInvalidCertificates.Add(exportedCert);
                         return;
                     }
                     User user;
-                    if (!list.TryGetValue(certficiateDictionary[exportedCert.Id], out user))
+                    if (!list.TryGetValue(certificateDictionary[exportedCert.Id], out user))
                     {
-                        ignoredUsers.Add(certficiateDictionary[exportedCert.Id]);
+                        ignoredUsers.Add(certificateDictionary[exportedCert.Id]);
                         return;
                     }
 
@@ -580,7 +580,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
         {
             BaseEntityDeserializer.AddAssemblyTypes(typeof(UsersToMigration).Assembly);
 
-            UsersToMigration companies = new UsersToMigration();
+            UsersToMigration users = new UsersToMigration();
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.ConformanceLevel = ConformanceLevel.Fragment;
             settings.IgnoreWhitespace = true;
@@ -591,11 +591,11 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
                 while (reader.Read())
                 {
                     if (reader.Name.Equals("AlneDex.Entities.Community.Users.UsersToMigration") && reader.NodeType.Equals(XmlNodeType.Element))
-                        companies.DeserializeFromXml(reader, null);
+                        users.DeserializeFromXml(reader, null);
                 }
                 reader.Close();
             }
-            return companies;
+            return users;
         }
 
         private static BusinessCertificate CheckCertificate(byte[] certificate, string userCode)
