@@ -181,7 +181,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 
 			Parallel.ForEach(
 					companyList,
-					((cmp) =>
+					(cmp) =>
 					{
 						ConcurrentBag<Contact> lastList;
 						lock (companyToPersist)
@@ -196,11 +196,11 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 						}
 
 						lastList.Add(cmp.Contact);
-					}));
+					});
 
 			Parallel.ForEach(
 					companyToPersist,
-					((contactsToPersist) =>
+					(contactsToPersist) =>
 					{
 						if (contactsToPersist.Count > 0)
 						{
@@ -218,7 +218,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 								Contact.Repository.Save(contactsToPersist);
 							}
 						}
-					}));
+					});
 		}
 
 		private long LoadMarketplaceConfiguration(EntityList<Company> companyList)
@@ -233,7 +233,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 			// Prepare relationship of company - marketplaceConfiguration to be persisted
 			Parallel.ForEach(
 					companyList,
-					((cmp) =>
+					(cmp) =>
 					{
 						ConcurrentBag<CompanyMarketplaceConfigurations> lastList;
 						lock (toPersist)
@@ -253,14 +253,14 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 							MarketplaceConfiguration = marketplaceConfiguration[0].Code,
 							Portal = marketplaceConfiguration[0].PortalMarketplaces.Code
 						});
-					}));
+					});
 
 			long counter = 0;
 
 			// Persist the relationship
 			Parallel.ForEach(
 					toPersist,
-					((toSave) =>
+					(toSave) =>
 					{
 						if (toSave.Count > 0)
 						{
@@ -279,7 +279,7 @@ namespace AlneDex.Database.Community.Migration.Companies.Loading
 								Interlocked.Add(ref counter, toSave.Count);
 							}
 						}
-					}));
+					});
 
 			return counter;
 		}
